@@ -15,13 +15,6 @@ public class FirewallTests : IDisposable
     readonly string dir = Path.Combine(Path.GetTempPath(), "fwt-" + Guid.NewGuid().ToString("N"));
     readonly string store = TestEnv.FreshStore();
 
-    // xunit shadow-copies Security.exe and Mono looks for the stand-ins beside that copy, not in TestEnv.Dir.
-    static FirewallTests()
-    {
-        string to = Path.GetDirectoryName(typeof(FirewallBlocker).Assembly.Location);
-        foreach (var so in Directory.GetFiles(TestEnv.Dir, "*.so"))
-            if (!File.Exists(Path.Combine(to, Path.GetFileName(so)))) File.Copy(so, Path.Combine(to, Path.GetFileName(so)));
-    }
     public FirewallTests() { Directory.CreateDirectory(dir); Proxy(null); }
     public void Dispose()
     {
