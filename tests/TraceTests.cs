@@ -13,13 +13,6 @@ public class TraceTests
 {
     [DllImport("libc")] static extern int seteuid(uint uid);
 
-    static TraceTests()
-    {
-        // xunit loads a shadow copy of Security.exe, and Mono looks for the stand-in beside it.
-        string so = Path.Combine(Path.GetDirectoryName(typeof(NetTrace).Assembly.Location), "libadvapi32.so");
-        if (!File.Exists(so)) File.Copy(Path.Combine(TestEnv.Dir, "libadvapi32.so"), so);
-    }
-
     static void Move(NetworkStream from, NetworkStream to, int n)
     {
         var buf = new byte[n];
