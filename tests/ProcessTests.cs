@@ -11,27 +11,10 @@ using System.Windows.Forms;
 using GarneNia;
 using Xunit;
 
-namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Method)] sealed class ModuleInitializerAttribute : Attribute { } }
-
 // Jobs 1, 7 and 12: process paths, connection tables and the ini file, through the kernel32 and
 // iphlpapi stand-ins.
 public class ProcessTests
 {
-    [DllImport("libdl.so.2")] static extern IntPtr dlopen(string path, int flags);
-
-    // Two workarounds for this test process, run when the test assembly loads, before any test
-    // (Mono binds a P/Invoke once, when its caller is compiled). xunit shadow-copies Security.exe
-    // and Mono looks for iphlpapi.dll beside that copy, so the stand-ins are copied there too.
-    // Mono's global config maps kernel32.dll to its own executable, so libkernel32.so is loaded
-    // RTLD_GLOBAL, where that lookup finds its names.
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void LoadStandIns()
-    {
-        string shadow = Path.GetDirectoryName(typeof(Conn).Assembly.Location);
-        foreach (var so in Directory.GetFiles(TestEnv.Dir, "*.so")) File.Copy(so, Path.Combine(shadow, Path.GetFileName(so)), true);
-        dlopen(Path.Combine(TestEnv.Dir, "libkernel32.so"), 0x102);   // RTLD_NOW | RTLD_GLOBAL
-    }
-
     static string[] Cells(ListViewItem i) { return i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray(); }
 
     static ListView Lv(ConnForm f) { return (ListView)typeof(ConnForm).GetField("lv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }

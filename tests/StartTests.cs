@@ -56,13 +56,14 @@ public class StartTests : IDisposable
     [Fact]
     public void SecondStartBringsTheFirstForward()   // job 14
     {
-        using (var first = TestEnv.Start())
+        Localizer.Init(new[] { "--lang", "en" });
+        using (var first = TestEnv.Start("--lang", "en"))
         {
             try
             {
                 for (int i = 0; i < 300 && NativeMethods.FindWindowW(null, MainForm.Title) == IntPtr.Zero; i++) System.Threading.Thread.Sleep(100);
                 Assert.True(NativeMethods.FindWindowW(null, MainForm.Title) != IntPtr.Zero);
-                Run();
+                Run("--lang", "en");
                 Assert.False(first.HasExited);
             }
             finally { first.Kill(); }

@@ -37,7 +37,7 @@ public class WindowTests : IDisposable
     public void Dispose()
     {
         foreach (var p in procs) { try { p.Kill(); } catch { } }
-        foreach (var d in Enumerable.Reverse(held)) d.Dispose();
+        foreach (var d in Enumerable.Reverse(held)) if (d is Form) ((Form)d).Close(); else d.Dispose();
         server.Stop();
         try { Directory.Delete(dir, true); } catch { }
     }
@@ -173,7 +173,6 @@ public class WindowTests : IDisposable
             TestEnv.WhenShown(d => d is ScanForm, d =>
             {
                 var items = TestEnv.Field<ListView>(d, "lv").Items.Cast<ListViewItem>().Where(i => ((DesignApp)i.Tag).Path.StartsWith(dir)).ToList();
-                items[1].Checked = true;
                 ticked = items.Select(i => i.Checked).ToArray();
                 grey = items[1].ForeColor;
                 TestEnv.Field<Button>(d, "btnBlock").PerformClick();
