@@ -8,7 +8,6 @@
  * enabled are the baseline; a socket first seen later counts from zero. Bytes a socket moves in
  * its last half-second before closing are missed.
  */
-#include <dirent.h>
 #include <pthread.h>
 #include <stddef.h>
 #include <stdint.h>
@@ -23,6 +22,7 @@
 #include <linux/sock_diag.h>
 #include <linux/inet_diag.h>
 #include <linux/tcp.h>
+#include "sockpid.h"
 
 #define MAXS 8
 #define INVALID UINT64_MAX
@@ -86,38 +86,6 @@ static sock_t *read_socks(int *n)
 	dump(AF_INET, &v, n, &cap); dump(AF_INET6, &v, n, &cap);
 	if (*n) qsort(v, *n, sizeof *v, by_cookie);
 	return v;
-}
-
-/* The pid that holds socket inode ino in the table scan_fds made, or 0. */
-static uint32_t owner(const uint32_t *inos, const uint32_t *pids, int n, uint32_t ino)
-{
-	for (int i = 0; i < n; i++) if (inos[i] == ino) return pids[i];
-	return 0;
-}
-/* Lists every "socket:[inode]" link in /proc/<pid>/fd with its pid. */
-static int scan_fds(uint32_t **inos, uint32_t **pids)
-{
-	int n = 0, cap = 0; char p[64], l[64];
-	DIR *d = opendir("/proc"), *f; struct dirent *e, *g;
-	*inos = *pids = NULL;
-	if (!d) return 0;
-	while ((e = readdir(d))) {
-		uint32_t pid = strtoul(e->d_name, NULL, 10);
-		if (!pid) continue;
-		snprintf(p, sizeof p, "/proc/%u/fd", pid);
-		if (!(f = opendir(p))) continue;
-		while ((g = readdir(f))) {
-			snprintf(p, sizeof p, "/proc/%u/fd/%.20s", pid, g->d_name);
-			ssize_t k = readlink(p, l, sizeof l - 1);
-			unsigned ino;
-			if (k <= 0 || (l[k] = 0, sscanf(l, "socket:[%u]", &ino) != 1)) continue;
-			if (n == cap) { cap = cap * 2 + 256; *inos = realloc(*inos, cap * 4); *pids = realloc(*pids, cap * 4); }
-			(*inos)[n] = ino; (*pids)[n++] = pid;
-		}
-		closedir(f);
-	}
-	closedir(d);
-	return n;
 }
 
 /* Sends one event per 4 GB piece of size: pid, size, daddr, saddr, dport, sport. */
@@ -221,7 +189,7 @@ uint32_t ProcessTrace(const uint64_t *handles, uint32_t count, void *start, void
 	if (bad) return 6;
 	for (int tick = 0;; tick++) {
 		if (tick % 10 == 9) {
-			int n, m = 0, nf = 0;
+			int n, m = 0;
 			sock_t *now = read_socks(&n);
 			struct { sock_t s; uint64_t size; int dir; } *hit = malloc((n ? n : 1) * 2 * sizeof *hit);
 			pthread_mutex_lock(&mu);
@@ -237,13 +205,13 @@ uint32_t ProcessTrace(const uint64_t *handles, uint32_t count, void *start, void
 			} else free(now);
 			void (*cb)(void *) = t->cb;
 			pthread_mutex_unlock(&mu);
-			uint32_t *inos = NULL, *pids = NULL;
-			if (m) nf = scan_fds(&inos, &pids);
+			size_t nf = 0;
+			sockpid_t *owners = m ? sockpid_load(&nf) : NULL;
 			for (int i = 0; i < m; i++) {
-				uint32_t pid = hit[i].s.ino ? owner(inos, pids, nf, hit[i].s.ino) : 0;
+				uint32_t pid = sockpid_find(owners, nf, hit[i].s.ino);
 				if (pid) deliver(cb, &hit[i].s, pid, hit[i].dir, hit[i].size);
 			}
-			free(hit); free(inos); free(pids);
+			free(hit); free(owners);
 		}
 		pthread_mutex_lock(&mu);
 		int done = t->closed || !by_id(t->sid);

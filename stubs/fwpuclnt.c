@@ -16,6 +16,7 @@
 #include <string.h>
 #include <unistd.h>
 #include <wctype.h>
+#include "wide.h"
 
 #define ACCESS_DENIED 5u
 #define FILE_NOT_FOUND 2u
@@ -271,34 +272,16 @@ uint32_t FwpmSubLayerDeleteByKey0(uintptr_t engine, const void *key) {
 
 /* ---- app id: FWP_BYTE_BLOB of the full path, lower-cased, UTF-16 with its NUL ---- */
 uint32_t FwpmGetAppIdFromFileName0(const uint16_t *name, void **out) {
-	size_t n = 0, k = 0;
 	*out = NULL;
 	if (!name) return FILE_NOT_FOUND;
-	while (name[n]) n++;
-	char *u8 = malloc(n * 3 + 1), *q = u8;   /* UTF-16 -> UTF-8 */
-	for (size_t i = 0; i < n; i++) {
-		uint32_t c = name[i];
-		if (c >= 0xD800 && c < 0xDC00 && name[i + 1] >= 0xDC00 && name[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (name[++i] - 0xDC00);
-		if (c < 0x80) *q++ = (char)c;
-		else if (c < 0x800) { *q++ = (char)(0xC0 | c >> 6); *q++ = (char)(0x80 | (c & 63)); }
-		else if (c < 0x10000) { *q++ = (char)(0xE0 | c >> 12); *q++ = (char)(0x80 | (c >> 6 & 63)); *q++ = (char)(0x80 | (c & 63)); }
-		else { *q++ = (char)(0xF0 | c >> 18); *q++ = (char)(0x80 | (c >> 12 & 63)); *q++ = (char)(0x80 | (c >> 6 & 63)); *q++ = (char)(0x80 | (c & 63)); }
-	}
-	*q = 0;
-	char *full = realpath(u8, NULL);
+	char *u8 = u16to8(name), *full = u8 ? realpath(u8, NULL) : NULL;
 	free(u8);
 	if (!full) return FILE_NOT_FOUND;
-	char *b = calloc(1, 16 + (strlen(full) + 1) * 2);
+	size_t n = strlen(full), k = u8to16((unsigned char *)full, n, NULL, 0);
+	char *b = calloc(1, 16 + (k + 1) * 2);
 	uint16_t *w = (uint16_t *)(b + 16);
-	for (const unsigned char *s = (unsigned char *)full; *s;) {   /* UTF-8 -> UTF-16, lower case */
-		uint32_t c = *s++;
-		int m = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-		if (m) c &= 0x3Fu >> m;
-		while (m-- > 0 && (*s & 0xC0) == 0x80) c = c << 6 | (*s++ & 63);
-		if (c >= 0x10000) { w[k++] = (uint16_t)(0xD800 + ((c - 0x10000) >> 10)); w[k++] = (uint16_t)(0xDC00 + (c & 0x3FF)); }
-		else w[k++] = (uint16_t)towlower(c);
-	}
+	u8to16((unsigned char *)full, n, w, k);
+	for (size_t i = 0; i < k; i++) w[i] = (uint16_t)towlower(w[i]);
 	free(full);
 	U32(b, 0) = (uint32_t)(k + 1) * 2; PTR(b, 8) = w;
 	*out = b;

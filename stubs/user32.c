@@ -9,6 +9,7 @@
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include "wide.h"
 
 static Display *dpy;
 static int failed;
@@ -24,24 +25,6 @@ static Display *display(void) {
 typedef int (*handler_t)(Display *, XErrorEvent *);
 static handler_t begin(void) { failed = 0; return XSetErrorHandler(on_error); }
 static void end(handler_t old) { XSync(dpy, False); XSetErrorHandler(old); }
-
-/* UTF-16 → UTF-8 (surrogate pairs joined). */
-static char *utf8(const uint16_t *s) {
-	size_t n = 0;
-	while (s[n]) n++;
-	char *o = malloc(n * 3 + 1), *p = o;
-	for (size_t i = 0; i < n; i++) {
-		uint32_t c = s[i];
-		if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-		if (c < 0x80) *p++ = c;
-		else if (c < 0x800) { *p++ = 0xC0 | c >> 6; *p++ = 0x80 | (c & 0x3F); }
-		else if (c < 0x10000) { *p++ = 0xE0 | c >> 12; *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
-		else { *p++ = 0xF0 | c >> 18; *p++ = 0x80 | (c >> 12 & 0x3F); *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
-	}
-	*p = 0;
-	return o;
-}
 
 /* Whether the window's _NET_WM_NAME, else its WM_NAME, equals title. */
 static int named(Window w, const char *title) {
@@ -73,7 +56,7 @@ static Window find(Window w, const char *title) {
 intptr_t FindWindowW(const uint16_t *cls, const uint16_t *title) {
 	(void)cls;
 	if (!title || !display()) return 0;
-	char *t = utf8(title);
+	char *t = u16to8(title);
 	handler_t old = begin();
 	Window w = find(DefaultRootWindow(dpy), t);
 	end(old);
