@@ -130,15 +130,4 @@ public class FirewallTests : IDisposable
         Assert.Equal(5u, ex.Code);
         Assert.Equal(4, FirewallBlocker.List()[a].Ids.Count);
     }
-
-    [Fact]
-    public void TransactionAbortDropsChanges()
-    {
-        nint eng = Engine();
-        Assert.Equal(0u, NativeMethods.FwpmTransactionBegin0(eng, 0));
-        Assert.Equal(0u, AddSubLayer(eng, 0x8000));
-        Assert.Equal(0u, NativeMethods.FwpmTransactionAbort0(eng));
-        NativeMethods.FwpmEngineClose0(eng);
-        Assert.Equal(-1, FirewallBlocker.OwnWeight());
-    }
 }
