@@ -62,12 +62,14 @@ static Buf wstr(const uint16_t *s) {   /* UTF-16 string without its NUL */
 	if (s) while (s[n]) n++;
 	return copy(s, n * 2);
 }
+static void free_sub(Sub *x) { free(x->name.p); free(x->desc.p); }
+static void free_filt(Filt *x) {
+	for (uint32_t j = 0; j < x->ncond; j++) free(x->c[j].blob.p);
+	free(x->c); free(x->name.p); free(x->desc.p);
+}
 static void clear(void) {
-	for (int i = 0; i < nsub; i++) { free(subs[i].name.p); free(subs[i].desc.p); }
-	for (int i = 0; i < nflt; i++) {
-		for (uint32_t j = 0; j < flts[i].ncond; j++) free(flts[i].c[j].blob.p);
-		free(flts[i].c); free(flts[i].name.p); free(flts[i].desc.p);
-	}
+	for (int i = 0; i < nsub; i++) free_sub(&subs[i]);
+	for (int i = 0; i < nflt; i++) free_filt(&flts[i]);
 	free(subs); free(flts); subs = NULL; flts = NULL; nsub = nflt = 0; next_id = 1;
 }
 
@@ -265,7 +267,7 @@ uint32_t FwpmSubLayerDeleteByKey0(uintptr_t engine, const void *key) {
 	load();
 	int i = find_sub(key);
 	if (i < 0) return E_SUBLAYER_NOT_FOUND;
-	free(subs[i].name.p); free(subs[i].desc.p);
+	free_sub(&subs[i]);
 	memmove(&subs[i], &subs[i + 1], (nsub - i - 1) * sizeof *subs); nsub--;
 	return save();
 }
@@ -321,8 +323,7 @@ uint32_t FwpmFilterDeleteById0(uintptr_t engine, uint64_t id) {
 	load();
 	for (int i = 0; i < nflt; i++) {
 		if (flts[i].id != id) continue;
-		for (uint32_t j = 0; j < flts[i].ncond; j++) free(flts[i].c[j].blob.p);
-		free(flts[i].c); free(flts[i].name.p); free(flts[i].desc.p);
+		free_filt(&flts[i]);
 		memmove(&flts[i], &flts[i + 1], (nflt - i - 1) * sizeof *flts); nflt--;
 		return save();
 	}
