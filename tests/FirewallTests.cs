@@ -112,21 +112,16 @@ public class FirewallTests : IDisposable
         finally { Localizer.Init(new[] { "--lang", "zh" }); }
     }
 
-    [DllImport("libc")] static extern int seteuid(uint uid);
-
     [Fact]  // Rights: a non-root caller reads the blocks but cannot change them
     public void NonRootChangeIsDenied()
     {
         string a = Exe("r.exe");
         FirewallBlocker.Block(a);
-        NetException ex;
-        Assert.Equal(0, seteuid(65534));
-        try
+        var ex = TestEnv.AsNobody(() =>
         {
             Assert.True(FirewallBlocker.List().ContainsKey(a));
-            ex = Assert.Throws<NetException>(() => FirewallBlocker.Unblock(a));
-        }
-        finally { seteuid(0); }
+            return Assert.Throws<NetException>(() => FirewallBlocker.Unblock(a));
+        });
         Assert.Equal(5u, ex.Code);
         Assert.Equal(4, FirewallBlocker.List()[a].Ids.Count);
     }

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using GarneNia;
 using Xunit;
@@ -17,7 +15,7 @@ public class ProcessTests
 {
     static string[] Cells(ListViewItem i) { return i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray(); }
 
-    static ListView Lv(ConnForm f) { return (ListView)typeof(ConnForm).GetField("lv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
+    static ListView Lv(ConnForm f) { return TestEnv.Field<ListView>(f, "lv"); }
 
     [Fact]
     public void Job7_OwnSocketsInConnQueryAndConnForm()

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using GarneNia;
 using Xunit;
 
@@ -10,8 +9,6 @@ using Xunit;
 public class StartTests : IDisposable
 {
     readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    [DllImport("libc")] static extern int seteuid(int uid);
 
     public StartTests()
     {
@@ -74,10 +71,7 @@ public class StartTests : IDisposable
     public void UnblockAllWithoutAdminRightsExits()   // job 15, read-only user
     {
         var msg = TestEnv.NextMessage();
-        object rc;
-        seteuid(65534);
-        try { rc = typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--unblock-all", "--lang", "zh" } }); }
-        finally { seteuid(0); }
+        object rc = TestEnv.AsNobody(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--unblock-all", "--lang", "zh" } }));
         Assert.Equal(1, rc);
         Assert.Equal("屏蔽程序联网需要管理员权限, 没有拿到权限, 程序退出。", msg());
     }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -62,6 +63,16 @@ internal static class TestEnv
         string text = null;
         WhenShown(f => f.GetType().Name == "MessageBoxForm", f => { text = Field<string>(f, "msgbox_text"); f.Close(); });
         return () => text;
+    }
+
+    [DllImport("libc")] static extern int seteuid(uint uid);
+
+    /// <summary>Runs body as the user nobody: only the effective uid changes, so root comes back after.</summary>
+    public static T AsNobody<T>(Func<T> body)
+    {
+        Assert.Equal(0, seteuid(65534));
+        try { return body(); }
+        finally { seteuid(0); }
     }
 
     public static T Field<T>(object o, string name)

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using GarneNia;
 using Xunit;
@@ -11,8 +9,6 @@ using Xunit;
 // The byte counts per process from the trace session, as the main window starts and samples them.
 public class TraceTests
 {
-    [DllImport("libc")] static extern int seteuid(uint uid);
-
     static void Move(NetworkStream from, NetworkStream to, int n)
     {
         var buf = new byte[n];
@@ -50,7 +46,7 @@ public class TraceTests
             }
         }
         l.Stop();
-        var pump = (Thread)typeof(NetTrace).GetField("pump", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(t);
+        var pump = TestEnv.Field<Thread>(t, "pump");
         t.Stop();
         Assert.False(t.Running);
         Assert.True(pump.Join(1000), "pump thread still running");
@@ -65,10 +61,7 @@ public class TraceTests
     {
         Localizer.Init(new[] { "--lang", "zh" });
         var t = new NetTrace();
-        bool ok;
-        Assert.Equal(0, seteuid(65534));
-        try { ok = t.Start(); }
-        finally { seteuid(0); }
+        bool ok = TestEnv.AsNobody(() => t.Start());
         Assert.False(ok);
         Assert.False(t.Running);
         Assert.Equal("需要管理员权限", t.Error);
