@@ -15,6 +15,7 @@ using Xunit;
 internal static class TestEnv
 {
     public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string Bin = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/bin"));
 
     /// <summary>Points the fwpuclnt stand-in at a new, empty store file and returns its path.</summary>
     public static string FreshStore()
@@ -33,7 +34,7 @@ internal static class TestEnv
         };
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Dir;
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-        psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/bin")) + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.EnvironmentVariables["PATH"] = Bin + ":" + Environment.GetEnvironmentVariable("PATH");
         return Process.Start(psi);
     }
 

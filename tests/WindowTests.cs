@@ -209,26 +209,33 @@ public class WindowTests : IDisposable
         Assert.Equal(names, Rows(f).Select(r => r.Name));
     }
 
+    [DllImport("libc")] static extern int dup(int fd);
+    [DllImport("libc")] static extern int dup2(int fd, int to);
+    [DllImport("libc")] static extern int open(string path, int flags, int mode);
+    [DllImport("libc")] static extern int close(int fd);
+
     [Fact]
     public void MenuCopiesThePathAndOpensItsLocation()   // job 9
     {
         string me = Procs.PathOf(pid), log = Path.Combine(dir, "explorer.log"), path = Environment.GetEnvironmentVariable("PATH");
         Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "explorer.exe"), "#!/bin/sh\necho \"$@\" > '" + log + "'\n");
-        Process.Start("chmod", "+x " + dir + "/explorer.exe").WaitForExit();
         var f = Open(true);
         Grid(f).Rows[Own(f)].Selected = true;
         var menu = TestEnv.Field<ContextMenuStrip>(f, "menu");
         menu.Items[4].PerformClick();
         Assert.Equal(me, Clipboard.GetText());
-        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        // The tracked stand-in, first on PATH as stubs/run puts it, prints to the stdout it inherits: this file.
+        Environment.SetEnvironmentVariable("PATH", TestEnv.Bin + ":" + path);
+        int stdout = dup(1), file = open(log, 0x241, 420);   // O_WRONLY | O_CREAT | O_TRUNC, 0644
+        dup2(file, 1);
+        close(file);
         try
         {
             menu.Items[3].PerformClick();
-            for (int i = 0; i < 50 && !File.Exists(log); i++) TestEnv.Pump(100);
+            for (int i = 0; i < 50 && new FileInfo(log).Length == 0; i++) TestEnv.Pump(100);
         }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-        Assert.Equal("/select," + me, File.ReadAllText(log).Trim());
+        finally { dup2(stdout, 1); close(stdout); Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.StartsWith("explorer.exe /select," + me + ": ", File.ReadAllText(log));
     }
 
     [Fact]
