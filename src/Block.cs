@@ -500,7 +500,7 @@ namespace GarneNia
             if (r != 0) { Error = Localizer.TranslateFormat("订阅失败 {0}", r); StopSession(); return false; }
 
             callback = OnRecord;
-            // The name string and the logfile struct are kept in fields rather than freed here.
+            // The name string and the logfile struct are kept in fields and freed by Stop or a failed open.
             sessionName = Marshal.StringToHGlobalUni(Session);
             logfile = NativeMethods.Alloc(NativeOffsets.LogSize);
             Marshal.WriteIntPtr(logfile, NativeOffsets.LogName, sessionName);
@@ -509,7 +509,7 @@ namespace GarneNia
 
             // Both the 64-bit and the 32-bit all-ones values are treated as an invalid handle.
             trace = NativeMethods.OpenTraceW(logfile);
-            if (trace == ulong.MaxValue || trace == 0xFFFFFFFF) { Error = Localizer.TranslateFormat("打开会话失败 {0}", Marshal.GetLastWin32Error()); StopSession(); return false; }
+            if (trace == ulong.MaxValue || trace == 0xFFFFFFFF) { Error = Localizer.TranslateFormat("打开会话失败 {0}", Marshal.GetLastWin32Error()); StopSession(); Marshal.FreeHGlobal(logfile); Marshal.FreeHGlobal(sessionName); return false; }
 
             // ProcessTrace blocks on this background thread, calling OnRecord for each event,
             // until CloseTrace in Stop makes it return.
@@ -525,6 +525,7 @@ namespace GarneNia
             if (!Running) return;
             Running = false;
             NativeMethods.CloseTrace(trace);
+            Marshal.FreeHGlobal(logfile); Marshal.FreeHGlobal(sessionName);
             StopSession();
         }
 
