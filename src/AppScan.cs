@@ -70,11 +70,11 @@ internal static class DesignScan {
 			string full;
 			// For example, a raw value of "C:\Apps\Rhino.exe" with its quotes and a trailing space
 			// becomes C:\Apps\Rhino.exe. A path that cannot be parsed is skipped without error.
-			try { full = System.IO.Path.GetFullPath(raw.Trim().Trim('"')); } catch { return; }
+			try { full = Path.GetFullPath(raw.Trim().Trim('"')); } catch { return; }
 
 			if (found.ContainsKey(full)) return;
 			// 文件名全等才算。
-			string file = System.IO.Path.GetFileName(full);
+			string file = Path.GetFileName(full);
 			// k is the index in Defs of the definition whose exe list holds this file name. A name
 			// such as Rhino6.exe matches nothing, so it is dropped.
 			int k = Array.FindIndex(Defs, d => d.Exes.Any(e => string.Equals(e, file, StringComparison.OrdinalIgnoreCase)));
@@ -86,11 +86,11 @@ internal static class DesignScan {
 			// 描述不带数字多半是占位字符串, 不算有。
 			if (!ver.Any(char.IsDigit)) {
 				// 一级级往上走, 找名字对得上又带数字的目录, 直到盘根。
-				for (string up = System.IO.Path.GetDirectoryName(full); !string.IsNullOrEmpty(up) && System.IO.Path.GetFileName(up).Length > 0; up = System.IO.Path.GetDirectoryName(up)) {
+				for (string up = Path.GetDirectoryName(full); !string.IsNullOrEmpty(up) && Path.GetFileName(up).Length > 0; up = Path.GetDirectoryName(up)) {
 					// Example: for C:\Program Files\Rhino 7\System\Rhino.exe, "System" is passed
 					// over and "Rhino 7" is taken as the name. The loop ends at the drive root
 					// because the root's file name is empty.
-					if (Has(System.IO.Path.GetFileName(up), NameWords) && System.IO.Path.GetFileName(up).Any(char.IsDigit)) { ver = System.IO.Path.GetFileName(up); break; }
+					if (Has(Path.GetFileName(up), NameWords) && Path.GetFileName(up).Any(char.IsDigit)) { ver = Path.GetFileName(up); break; }
 				}
 			}
 			// 都拿不到, 就用设计师认的那个名字。
@@ -192,7 +192,7 @@ internal static class DesignScan {
 				if (dir.Length == 0 || !Directory.Exists(dir)) continue;
 				// If any subfolder throws an exception during the recursive listing, the whole
 				// special folder is skipped.
-				foreach (string lnk in Directory.GetFiles(dir, "*.lnk", System.IO.SearchOption.AllDirectories)) add(ShortcutResolver.Raw(lnk));
+				foreach (string lnk in Directory.GetFiles(dir, "*.lnk", SearchOption.AllDirectories)) add(ShortcutResolver.Raw(lnk));
 			} catch { }
 		}
 
@@ -271,7 +271,7 @@ internal class ScanForm : Form {
 		icons.ColorDepth = ColorDepth.Depth32Bit;
 		icons.ImageSize = new Size(S(24), S(24)); // 24px
 		lv.Dock = DockStyle.Fill;
-		lv.View = System.Windows.Forms.View.Details;
+		lv.View = View.Details;
 		lv.CheckBoxes = true;
 		lv.FullRowSelect = true;
 		lv.BorderStyle = BorderStyle.None;

@@ -55,8 +55,8 @@ namespace GarneNia
         /// Pulls the port back out of a filter name built by AddFiltersRaw, e.g. "Acute 联网屏蔽(本机代理端口
         /// 7890): app.exe" gives 7890; whole-program filter names have no match.
         /// </summary>
-        static readonly System.Text.RegularExpressions.Regex PortInName =
-            new System.Text.RegularExpressions.Regex(@"代理端口 (\d+)\)");
+        static readonly Regex PortInName =
+            new Regex(@"代理端口 (\d+)\)");
 
         /// <summary>
         /// Turns any nonzero status from an engine call into a NetException carrying the step label
@@ -375,8 +375,8 @@ namespace GarneNia
     /// 环回例外会把它放回去。所以把代理软件监听的端口一起屏。</summary>
     internal static class ProxyPorts
     {
-        static readonly System.Text.RegularExpressions.Regex Local =
-            new System.Text.RegularExpressions.Regex(@"(?:127\.0\.0\.1|localhost|\[::1\]):(\d{2,5})", RegexOptions.IgnoreCase);
+        static readonly Regex Local =
+            new Regex(@"(?:127\.0\.0\.1|localhost|\[::1\]):(\d{2,5})", RegexOptions.IgnoreCase);
         static readonly string[] EnvNames = { "http_proxy", "https_proxy", "all_proxy" };
 
         /// <summary>设置的本机代理端口（本进程的环境变量、各账户的系统代理和环境变量）。</summary>
@@ -669,9 +669,9 @@ namespace GarneNia
         /// With detail false the address copies are skipped and Local and Remote stay null, for
         /// callers that need only pids and ports.
         /// </summary>
-        public static System.Collections.Generic.List<ConnRow> Query(bool detail)
+        public static List<ConnRow> Query(bool detail)
         {
-            var rows = new System.Collections.Generic.List<ConnRow>(256);
+            var rows = new List<ConnRow>(256);
             // IPV4 MIB_TCPROW_OWNER_PID: state@0 localAddr@4 localPort@8 remoteAddr@12 remotePort@16 pid@20
             Read(NativeMethods.GetExtendedTcpTable, 2, 5, 24, p => rows.Add(new ConnRow
             {
@@ -820,7 +820,7 @@ namespace GarneNia
             if (names.TryGetValue(pid, out n)) return n;
             // Process names come without an extension, so ".exe" is appended; a process that is
             // gone or cannot be opened yields "".
-            try { using (var pr = System.Diagnostics.Process.GetProcessById(pid)) n = pr.ProcessName + ".exe"; }
+            try { using (var pr = Process.GetProcessById(pid)) n = pr.ProcessName + ".exe"; }
             catch { n = ""; }
             names[pid] = n;
             return n;
